@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Portable.Xaml.Markup;
-using Portable.Xaml.Schema;
+using System.Xaml;
+using System.Xaml.Schema;
 
 namespace Portable.Xaml
 {

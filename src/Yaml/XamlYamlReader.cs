@@ -1,3 +1,5 @@
+using System.Xaml;
+
 namespace Portable.Xaml.Yaml
 {
 	using System;

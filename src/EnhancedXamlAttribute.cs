@@ -1,0 +1,9 @@
+using System;
+
+namespace Portable.Xaml
+{
+	[AttributeUsage(AttributeTargets.Class)]
+	internal sealed class EnhancedXamlAttribute : Attribute
+	{
+	}
+}

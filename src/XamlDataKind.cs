@@ -1,0 +1,12 @@
+namespace Portable.Xaml
+{
+	internal enum XamlDataKind
+	{
+		Object,
+		Array,
+		Null,
+		String,
+		Number,
+		Boolean,
+	}
+}
