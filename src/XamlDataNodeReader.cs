@@ -93,17 +93,17 @@ namespace Portable.Xaml
 
 		private void WriteObject(XamlDataNode node, XamlType expectedType, XamlMember member, string key)
 		{
-			var pushedNamepace = false;
+			var pushedNamespace = false;
 			foreach (var pair in node.Properties)
 			{
 				if (pair.Name != "$ns" && !pair.Name.StartsWith("$ns:", StringComparison.Ordinal))
 					continue;
 				if (pair.Value.Kind != XamlDataKind.String)
 					throw CreateException("Expected a namespace string", pair.Value);
-				if (!pushedNamepace)
+				if (!pushedNamespace)
 				{
 					_namespaces.Push(new Dictionary<string, string>(_namespaces.Peek()));
-					pushedNamepace = true;
+					pushedNamespace = true;
 				}
 				var prefix = pair.Name.Length > 4 ? pair.Name.Substring(4) : string.Empty;
 				_namespaces.Peek()[prefix] = pair.Value.Text;
@@ -208,7 +208,7 @@ namespace Portable.Xaml
 
 			WriteKey(node, key);
 			Add(XamlNodeType.EndObject, null, node);
-			if (pushedNamepace) _namespaces.Pop();
+			if (pushedNamespace) _namespaces.Pop();
 		}
 
 		private static bool IsListDirective(XamlMember member)
@@ -478,8 +478,8 @@ namespace Portable.Xaml
 				if (namespaceUri == null)
 				{
 					// try unprefixed primitive type
-					var primtive = colonIndex < 0 ? _context.GetXamlType(typeName) : null;
-					return primtive ?? throw CreateException($"Prefix '{prefix}' is unknown in this context", node);
+					var primitive = colonIndex < 0 ? _context.GetXamlType(typeName) : null;
+					return primitive ?? throw CreateException($"Prefix '{prefix}' is unknown in this context", node);
 				}
 			}
 
