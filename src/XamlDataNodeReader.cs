@@ -110,13 +110,13 @@ namespace Portable.Xaml
 				Add(XamlNodeType.NamespaceDeclaration, new NamespaceDeclaration(pair.Value.Text, prefix), pair.Line, pair.Column);
 			}
 
-			XamlDataProperty refer;
-			if (node.TryFind("$ref", out refer))
+			XamlDataProperty reference;
+			if (node.TryFind("$ref", out reference))
 			{
 				Add(XamlNodeType.StartObject, XamlLanguage.Reference, node);
-				Add(XamlNodeType.StartMember, XamlLanguage.PositionalParameters, refer.Line, refer.Column);
-				Add(XamlNodeType.Value, GetText(refer.Value), refer.Value);
-				Add(XamlNodeType.EndMember, null, refer.Value);
+				Add(XamlNodeType.StartMember, XamlLanguage.PositionalParameters, reference.Line, reference.Column);
+				Add(XamlNodeType.Value, GetText(reference.Value), reference.Value);
+				Add(XamlNodeType.EndMember, null, reference.Value);
 			}
 			else
 			{
@@ -183,16 +183,16 @@ namespace Portable.Xaml
 					}
 					else
 					{
-						var memberName = LookupMember(xamlType, p);
-						Add(XamlNodeType.StartMember, memberName, p.Line, p.Column);
-						if (IsListDirective(memberName) && p.Value.Kind == XamlDataKind.Array)
+						var propertyMember = LookupMember(xamlType, p);
+						Add(XamlNodeType.StartMember, propertyMember, p.Line, p.Column);
+						if (IsListDirective(propertyMember) && p.Value.Kind == XamlDataKind.Array)
 						{
 							foreach (var n in p.Value.Items)
-								WriteValue(n, null, memberName);
+								WriteValue(n, null, propertyMember);
 						}
 						else
 						{
-							WriteValue(p.Value, memberName.Type, memberName);
+							WriteValue(p.Value, propertyMember.Type, propertyMember);
 						}
 						Add(XamlNodeType.EndMember, null, p.Value);
 					}
@@ -269,12 +269,12 @@ namespace Portable.Xaml
 				if (!expectedType.IsCollection)
 				{
 					XamlType xamlType;
-					var memberName = _source.GetArrayMember(expectedType, out xamlType);
-					if (memberName == null)
+					var arrayMember = _source.GetArrayMember(expectedType, out xamlType);
+					if (arrayMember == null)
 						throw CreateException($"An array can't be used for '{expectedType}'", node);
-					Add(XamlNodeType.StartObject, xamlType ?? memberName.DeclaringType, node);
-					Add(XamlNodeType.StartMember, memberName, node);
-					WriteArray(node, memberName.Type, memberName, null);
+					Add(XamlNodeType.StartObject, xamlType ?? arrayMember.DeclaringType, node);
+					Add(XamlNodeType.StartMember, arrayMember, node);
+					WriteArray(node, arrayMember.Type, arrayMember, null);
 					Add(XamlNodeType.EndMember, null, node);
 					WriteKey(node, key);
 					Add(XamlNodeType.EndObject, null, node);

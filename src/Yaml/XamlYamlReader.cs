@@ -840,10 +840,10 @@ namespace Portable.Xaml.Yaml
 							pos++;
 					}
 
-					int count2 = pos;
+					int exponentStart = pos;
 					while (pos < text.Length && char.IsDigit(text[pos]))
 						pos++;
-					if (pos == count2)
+					if (pos == exponentStart)
 						return false;
 				}
 			}
