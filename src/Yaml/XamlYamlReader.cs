@@ -739,7 +739,6 @@ namespace Portable.Xaml.Yaml
 		// More details: http://yaml.org/spec/1.2/spec.html#id2804356
 		internal static XamlDataKind Resolve(ref string text)
 		{
-			bool number;
 			switch (text)
 			{
 			case "~":
@@ -774,11 +773,8 @@ namespace Portable.Xaml.Yaml
 				text = "NaN";
 				return XamlDataKind.Number;
 			default:
-				number = IsNumber(text);
-				break;
+				return IsNumber(text) ? XamlDataKind.Number : XamlDataKind.String;
 			}
-
-			return number ? XamlDataKind.Number : XamlDataKind.String;
 		}
 
 		static bool IsNumber(string text)
